@@ -111,4 +111,16 @@ namespace EllaVan
             }
         }
     }
+    /// <summary>
+    /// --tcp-package-test FOLDER: installs and verifies the package there and prints the installed
+    /// executable. Any failure prints its message and leaves a non-zero exit code.
+    /// </summary>
+    internal static class PackageSelfTest
+    {
+        internal static void Run(string folder)
+        {
+            try { Console.WriteLine(AppPackage.Install(Assembly.GetExecutingAssembly(), folder)); }
+            catch (Exception ex) { Console.Error.WriteLine(ex.Message); Environment.ExitCode = 1; }
+        }
+    }
 }

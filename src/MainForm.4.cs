@@ -258,6 +258,7 @@ namespace EllaVan {
             };
             NetworkAddressChangedEventHandler address=(_,__)=>queue();
             NetworkAvailabilityChangedEventHandler availability=(_,__)=>queue();
+            NetworkChange.NetworkAddressChanged+=address;NetworkChange.NetworkAvailabilityChanged+=availability;
             Shown+=async(_,__)=>{ if(await policy.PollAsync(()=>PhysicalNetworkPath.Capture()==string.Empty,700,new CancellationTokenSource(3000).Token)==InternetNoticePolicy.Save)BeginInvoke((Action)ShowCompactConnectionError); };
             FormClosed+=(_,__)=>{closed=true;NetworkChange.NetworkAddressChanged-=address;NetworkChange.NetworkAvailabilityChanged-=availability;};
         }

@@ -84,6 +84,10 @@ namespace EllaVan
                 }
             }
         }
+        private sealed class ModernButton : Button
+        {
+            internal bool Primary { get; set; }
+        }
         private sealed class NavyCard : Panel
         {
             internal NavyCard() { SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true); }
@@ -193,7 +197,7 @@ namespace EllaVan
             public ServerItem() { latencyMs = -1; }
             public override string ToString() { return "🇰🇷  " + country + "  " + name + "    " + CarrierLabel.ForEndpoint(endpoint); }
         }
-        private sealed class NetworkAdapterFilter
+        internal sealed class NetworkAdapterFilter
         {
             public static readonly NetworkAdapterFilter Shared = new NetworkAdapterFilter();
             internal bool IsPhysicalUplink(NetworkInterface n)

@@ -14,6 +14,159 @@ namespace EllaVan
 {
     internal sealed partial class MainForm : Form
     {
+        /// <summary>
+        /// Set when the handover budget enters its pending wait for the previous connection.
+        /// </summary>
+        private bool ConnectionAttemptInvalidated { get; set; }
+
+        private async Task ToggleVpnAsync(Control source)
+        {
+            // A press while connecting cancels the round, and one during recovery cancels the
+            // recovery.
+            if (connectingNow) { connectionCancel?.Cancel(); return; }
+            if (recoveryCancel != null) { recoveryCancel.Cancel(); return; }
+            if (closingVpn || !connectButton.Enabled) return;
+            // Connected, or a cleanup that failed before: the press disconnects (again).
+            if (connected || connectionCleanupBlocked)
+            {
+                StopLiveHealth(true);
+                connectButton.Enabled = false;
+                try
+                {
+                    await Task.Run(DisconnectVpn);
+                    connectionCleanupBlocked = false;
+                    connected = false;
+                    connectionHeader.Text = "연결 대기";
+                    connectionState.Text = "연결 대기";
+                    connectButton.Text = "연결하기";
+                }
+                catch
+                {
+                    connectionCleanupBlocked = true;
+                    connected = false;
+                    connectionHeader.Text = "연결 정리 확인 필요";
+                    connectButton.Text = "연결 정리 다시 시도";
+                }
+                finally { connectButton.Enabled = true; UpdateCompactState(); }
+                return;
+            }
+            // No connection starts before the subscription is known to be valid.
+            if (!subscriptionProfileReady || subscriptionExpired)
+            {
+                if (subscriptionExpired)
+                {
+                    MessageBox.Show(this, "이용권이 만료되었습니다. 이용권을 연장한 뒤 연결해 주세요.", "WELTALIO");
+                    ShowCompactPage(3);
+                }
+                else MessageBox.Show(this, "이용 정보를 확인하고 있습니다. 잠시 후 다시 연결해 주세요.", "WELTALIO");
+                return;
+            }
+            connectionHeader.Text = "VPN 서버 연결 중";
+            try
+            {
+                await ConnectAcrossServersAsync(manualServerId, null, CancellationToken.None, false, true);
+                connected = true;
+                connectionHeader.Text = "연결됨";
+                connectionState.Text = "연결됨";
+                connectButton.Text = "연결 해제";
+            }
+            catch (OperationCanceledException)
+            {
+                connectionHeader.Text = "연결 대기";
+                connectionState.Text = "연결 대기";
+                connectButton.Text = "연결하기";
+            }
+            catch (Exception ex)
+            {
+                if (IsDisposed) return;
+                connectionHeader.Text = string.IsNullOrEmpty(lastConnectionFailure) ? "연결 실패" : lastConnectionFailure;
+                connectionState.Text = "연결 실패";
+                connectButton.Text = "다시 연결하기";
+                MessageBox.Show(this, ex.Message, "WELTALIO");
+            }
+            finally
+            {
+                if (!IsDisposed) { connectButton.Enabled = true; UpdateCompactState(); }
+            }
+        }
+
+        /// <summary>
+        /// The one route into a connection round: a home tap from ToggleVpnAsync, or an
+        /// automatic recovery after the established worker ended.
+        /// </summary>
+        private Task ConnectAcrossServersAsync(string manualServer, string skipServer, CancellationToken recoveryToken, bool establishedWorkerEnded, bool homeTap)
+        {
+            manualServerId = manualServer;
+            return AcquireNewConnectionForRoundAsync(homeTap, establishedWorkerEnded, skipServer, recoveryToken);
+        }
+
+        private async Task AutoConnectFastestAsync()
+        {
+            manualServerId = null;
+            UpdateCompactState();
+            if (!connected && !connectingNow && recoveryCancel == null) await ToggleVpnAsync(connectButton);
+        }
+
+        private Task SelectServerAsync()
+        {
+            ServerItem item = serverList.SelectedItem as ServerItem;
+            if (!connected && !connectingNow && !loadingServers && item != null)
+            {
+                manualServerId = item.id;
+                selectedServerId = item.id;
+                UpdateCompactState();
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Runs on thread-pool threads and on the UI thread while closing, so it touches no
+        /// control. Failures propagate to the caller.
+        /// </summary>
+        private void DisconnectVpn()
+        {
+            lock (tunnelOperationLock)
+            {
+                StopOwnedTcp();
+                StopOwnedSstp();
+                if (TunnelWatchdog.IsStarted) WaitForTunnelRemoval();
+            }
+        }
+
+        private Task ProveEndedTcpClosedBeforeBootstrapAsync(CancellationToken cancel)
+        {
+            return NotifyEndedTcpAsync(registrationId, cancel);
+        }
+
+        /// <summary>
+        /// Once a second: the owned tunnel's throughput since the last tick, in Mbps.
+        /// </summary>
+        private void RefreshLiveSpeed()
+        {
+            System.Net.NetworkInformation.NetworkInterface nic = connected ? (tcpOwned ? OwnTcpInterface() : sstpOwned ? OwnSstpInterface() : null) : null;
+            if (nic == null)
+            {
+                downloadValue.Text = "0.00 Mbps";
+                uploadValue.Text = "0.00 Mbps";
+                lastReceived = lastSent = -1;
+                return;
+            }
+            System.Net.NetworkInformation.IPv4InterfaceStatistics statistics = nic.GetIPv4Statistics();
+            DateTime now = DateTime.UtcNow;
+            if (lastReceived >= 0 && now > lastSpeedTime)
+            {
+                // Bytes to bits, per second, in millions. For example, 250000 bytes in 1 s are
+                // 2.00 Mbps.
+                double seconds = (now - lastSpeedTime).TotalSeconds;
+                downloadValue.Text = (Math.Max(0, statistics.BytesReceived - lastReceived) * 8 / seconds / 1000000).ToString("0.00") + " Mbps";
+                uploadValue.Text = (Math.Max(0, statistics.BytesSent - lastSent) * 8 / seconds / 1000000).ToString("0.00") + " Mbps";
+                if (statistics.BytesReceived > lastReceived) Interlocked.Exchange(ref tcpEngine.LastReceiveUtcTicks, now.Ticks);
+            }
+            lastReceived = statistics.BytesReceived;
+            lastSent = statistics.BytesSent;
+            lastSpeedTime = now;
+        }
+
         private async Task AcquireNewConnectionForRoundAsync(bool homeTap, bool establishedWorkerEnded, string skipServer, CancellationToken recoveryToken)
         {
             // Thrown as cancellation, so an ineligible start ends quietly instead of as an error.

@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Linq;
 using System.Web.Script.Serialization;
@@ -38,6 +42,10 @@ namespace EllaVan
         private static extern IntPtr OpenService(IntPtr manager, string name, uint access);
         [DllImport("advapi32.dll")]
         private static extern bool CloseServiceHandle(IntPtr handle);
+        private const uint SC_MANAGER_CONNECT = 0x0001;
+        private const uint SERVICE_QUERY_STATUS = 0x0004;
+        private const int ERROR_SERVICE_DOES_NOT_EXIST = 1060;
+        private const int ERROR_SERVICE_MARKED_FOR_DELETE = 1072;
 
         private const string ApiBase = "https://api.vpnservice.example/";
 
@@ -101,6 +109,255 @@ namespace EllaVan
         private long healthLastProbe;
         private CancellationTokenSource recoveryCancel;
         private System.Threading.Tasks.TaskCompletionSource<bool> recoveryFinished;
+        private Form compactErrorForm;
+        private readonly object deviceIdGate = new object();
+        private string deviceId;
+
+        /// <summary>
+        /// The isolated directory when one is set, otherwise the per-user WELTALIO folder that
+        /// DirectoryCache also uses.
+        /// </summary>
+        private string LoginDirectory
+        {
+            get { return isolatedLoginDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WELTALIO"); }
+        }
+
+        private string SavedLoginPath { get { return Path.Combine(LoginDirectory, "login.dat"); } }
+
+        /// <summary>
+        /// "pc-" plus a Guid, created once and kept in the login directory, so every call and
+        /// every start sends the same id. Calls come from the UI and from thread-pool threads.
+        /// </summary>
+        private string DeviceId()
+        {
+            lock (deviceIdGate)
+            {
+                if (deviceId != null) return deviceId;
+                string path = Path.Combine(LoginDirectory, "device-id");
+                string value = File.Exists(path) ? File.ReadAllText(path).Trim() : "";
+                if (value.Length < 16 || value.Length > 128)
+                {
+                    value = "pc-" + Guid.NewGuid().ToString("N");
+                    Directory.CreateDirectory(LoginDirectory);
+                    File.WriteAllText(path, value);
+                }
+                return deviceId = value;
+            }
+        }
+
+        private void LoadSavedLogin()
+        {
+            string account, secret;
+            if (!SavedLoginStore.TryLoad(SavedLoginPath, out account, out secret)) return;
+            username.Text = account;
+            password.Text = secret;
+            remember.Checked = true;
+        }
+
+        private void ShowLogin()
+        {
+            vpnPage.Visible = false;
+            loginPage.Visible = true;
+            loginPage.BringToFront();
+            compactLoginButton.Enabled = true;
+        }
+
+        private async Task LoginAsync(Button button)
+        {
+            if (loginOperationBusy || logoutOperationBusy) return;
+            string account = username.Text.Trim();
+            string secret = password.Text;
+            // Nothing is sent without both values.
+            if (account.Length == 0 || secret.Length == 0)
+            {
+                MessageBox.Show(this, "아이디와 비밀번호를 입력해 주세요.", "로그인");
+                return;
+            }
+            loginOperationBusy = true;
+            button.Enabled = false;
+            try
+            {
+                int status = 0;
+                string body = null;
+                await Task.Run(() =>
+                {
+                    var request = (HttpWebRequest)WebRequest.Create(ApiBase + "login");
+                    request.Method = "POST";
+                    request.ContentType = "application/json; charset=utf-8";
+                    request.Timeout = 12000;
+                    request.ReadWriteTimeout = 12000;
+                    request.AllowAutoRedirect = false;
+                    byte[] data = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new { username = account, password = secret, deviceId = DeviceId() }));
+                    // The request bytes hold the password and are zeroed on every path.
+                    try
+                    {
+                        using (Stream stream = request.GetRequestStream()) stream.Write(data, 0, data.Length);
+                        HttpWebResponse response;
+                        // Refusals (401, 409) arrive as a WebException that carries the response.
+                        try { response = (HttpWebResponse)request.GetResponse(); }
+                        catch (WebException ex) when (ex.Response != null) { response = (HttpWebResponse)ex.Response; }
+                        using (response)
+                        using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                        {
+                            status = (int)response.StatusCode;
+                            body = reader.ReadToEnd();
+                        }
+                    }
+                    finally { Array.Clear(data, 0, data.Length); }
+                });
+                var json = new JavaScriptSerializer();
+                if (status == 401)
+                {
+                    MessageBox.Show(this, "아이디 또는 비밀번호가 올바르지 않습니다.", "로그인");
+                    return;
+                }
+                if (status == 409)
+                {
+                    var conflict = json.Deserialize<Dictionary<string, object>>(body);
+                    object code, devices;
+                    if (conflict == null || !conflict.TryGetValue("code", out code) || (code as string) != "DEVICE_LIMIT" || !conflict.TryGetValue("devices", out devices))
+                        throw new InvalidDataException("Login conflict invalid");
+                    await SelectDeviceToLogoutAsync(account, secret, devices);
+                    return;
+                }
+                if (status != 200) throw new InvalidOperationException("Login failed");
+                LoginResponse login = json.Deserialize<LoginResponse>(body);
+                if (login == null || login.registrationId <= 0) throw new InvalidDataException("Login response invalid");
+                tcpFallbackEnabled = login.tcpFallbackEnabled;
+                tcpServers = login.tcpServers ?? Array.Empty<string>();
+                selectedServerId = login.selectedServerId;
+                vpnConfig = login.vpnConfig;
+                registrationId = login.registrationId;
+                loggedInId = account;
+                loggedInSecret = secret;
+                sessionRevoked = false;
+                // Only a checked box keeps the login. A failed save leaves the sign-in as it is.
+                try
+                {
+                    if (remember.Checked) SavedLoginStore.Save(SavedLoginPath, account, secret);
+                    else File.Delete(SavedLoginPath);
+                }
+                catch { }
+                ClearCompactProfile();
+                expiryNoticePending = true;
+                loginPage.Visible = false;
+                vpnPage.Visible = true;
+                ShowCompactPage(0);
+                StartDirectoryUi();
+                _ = RefreshCompactProfileAsync();
+            }
+            catch
+            {
+                MessageBox.Show(this, "로그인하지 못했습니다. 잠시 후 다시 시도해 주세요.", "로그인");
+            }
+            finally
+            {
+                loginOperationBusy = false;
+                button.Enabled = true;
+            }
+        }
+
+        /// <summary>
+        /// The same steps as the revocation branch of CheckDeviceSessionAsync. A failed tunnel
+        /// cleanup keeps the account signed in.
+        /// </summary>
+        private async Task LogoutAsync(Button button)
+        {
+            if (loginOperationBusy || logoutOperationBusy) return;
+            logoutOperationBusy = true;
+            button.Enabled = false;
+            try
+            {
+                StopLiveHealth(true);
+                connectionCancel?.Cancel();
+                recoveryCancel?.Cancel();
+                var pendingRecovery = recoveryFinished;
+                if (pendingRecovery != null) await pendingRecovery.Task.ConfigureAwait(true);
+                try { await Task.Run(DisconnectVpn); }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(this, "VPN 연결을 정리하지 못해 로그아웃하지 않았습니다.\n" + ex.Message, "WELTALIO");
+                    return;
+                }
+                StopDirectoryUi();
+                tcpEndHistory.Clear();
+                registrationId = 0;
+                connected = false;
+                vpnConfig = null;
+                loggedInId = null;
+                loggedInSecret = null;
+                manualServerId = null;
+                ClearCompactProfile();
+                connectButton.Enabled = true;
+                connectButton.Text = "연결하기";
+                password.Text = "";
+                ShowLogin();
+            }
+            finally
+            {
+                logoutOperationBusy = false;
+                button.Enabled = true;
+            }
+        }
+
+        /// <summary>
+        /// One modeless notice at a time. A second call brings the open one to the front.
+        /// </summary>
+        private void ShowCompactConnectionError()
+        {
+            if (IsDisposed) return;
+            if (compactErrorForm != null) { compactErrorForm.Activate(); return; }
+            Form notice = new Form { Text = "WELTALIO", ClientSize = new Size(300, 124), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false, BackColor = Pale, ForeColor = Ink };
+            Label text = new Label { Text = "인터넷 연결을 확인해 주세요.", Bounds = new Rectangle(16, 18, 268, 40), TextAlign = ContentAlignment.MiddleCenter, Font = new Font("맑은 고딕", 11) };
+            Button ok = new Button { Text = "확인", Bounds = new Rectangle(100, 72, 100, 34), ForeColor = Ink };
+            ok.Click += delegate { notice.Close(); };
+            notice.Controls.Add(text);
+            notice.Controls.Add(ok);
+            notice.AcceptButton = ok;
+            // A closed modeless form is disposed, so Disposed covers both a close and Clear.
+            notice.Disposed += delegate { if (compactErrorForm == notice) compactErrorForm = null; };
+            compactErrorForm = notice;
+            notice.Show(this);
+        }
+
+        private static void ApplyEllipse(Control control)
+        {
+            Region previous = control.Region;
+            using (GraphicsPath path = new GraphicsPath())
+            {
+                path.AddEllipse(control.ClientRectangle);
+                control.Region = new Region(path);
+            }
+            if (previous != null) previous.Dispose();
+        }
+
+        private void PaintBackground(object sender, PaintEventArgs e)
+        {
+            e.Graphics.Clear(Navy);
+        }
+
+        private void PaintCard(object sender, PaintEventArgs e)
+        {
+            Control card = (Control)sender;
+            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+            float r = 10;
+            RectangleF rect = new RectangleF(0, 0, card.Width - 1, card.Height - 1);
+            using (GraphicsPath path = new GraphicsPath())
+            using (Pen border = new Pen(Color.FromArgb(25, 61, 88)))
+            {
+                path.AddArc(rect.Left, rect.Top, 2 * r, 2 * r, 180, 90); path.AddArc(rect.Right - 2 * r, rect.Top, 2 * r, 2 * r, 270, 90);
+                path.AddArc(rect.Right - 2 * r, rect.Bottom - 2 * r, 2 * r, 2 * r, 0, 90); path.AddArc(rect.Left, rect.Bottom - 2 * r, 2 * r, 2 * r, 90, 90);
+                path.CloseFigure();
+                e.Graphics.DrawPath(border, path);
+            }
+        }
+
+        private void PaintConnectionOrb(object sender, PaintEventArgs e)
+        {
+            Control orb = (Control)sender;
+            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+            using (Pen ring = new Pen(Cyan, 6)) e.Graphics.DrawEllipse(ring, 6, 6, orb.Width - 13, orb.Height - 13);
+        }
 
         private void ApplyApprovedSkin()
         {

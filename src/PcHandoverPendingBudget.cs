@@ -15,6 +15,10 @@ internal sealed class PcHandoverPendingBudget
     private long? firstIssue;
     internal Func<CancellationToken, Task> NotifyEnded { private get; set; }
     internal int SpentMilliseconds { get; private set; }
+    /// <summary>
+    /// The clock reading at which the budget first entered its pending wait; null before.
+    /// </summary>
+    internal long? Stopped { get; private set; }
     internal int RemainingMilliseconds
     {
         get
@@ -75,6 +79,8 @@ internal sealed class PcHandoverPendingBudget
         { serverDelay = pending.RetryAfterMilliseconds; }
         cancel.ThrowIfCancellationRequested();
         if (!current()) { throw new OperationCanceledException(); }
+        if (!Stopped.HasValue)
+        { Stopped = clock(); }
         if (onPending != null)
         { onPending(); }
         long start = clock();

@@ -103,6 +103,14 @@ namespace EllaVan {
         private volatile bool nativeRunEnded;
         private volatile bool securityRejected;
         internal bool SecurityRejected { get { return securityRejected; } }
+        /// <summary>
+        /// True from the worker's CONNECTED until the worker ends or is stopped.
+        /// </summary>
+        internal bool Alive;
+        /// <summary>
+        /// UTC ticks of the last time tunnel data was seen arriving; 0 before any.
+        /// </summary>
+        internal long LastReceiveUtcTicks;
         internal event Action Terminated;
         internal event Action SecurityFailed;
         /// <summary>
@@ -132,10 +140,10 @@ namespace EllaVan {
                 nativeRunEnded = false; securityRejected = false;
                 // Handlers compare against observedChild, so events from a replaced worker are
                 // ignored. The Exited handler is attached before EnableRaisingEvents.
-                child.Exited += (sender, args) => { if (child == observedChild) Terminated?.Invoke(); };
+                child.Exited += (sender, args) => { if (child == observedChild) { Volatile.Write(ref Alive, false); Terminated?.Invoke(); } };
                 child.EnableRaisingEvents = true;
                 child.ErrorDataReceived += (sender, args) => {
-                    if (child == observedChild && args.Data == TcpWorker.NativeRunEnded) { nativeRunEnded = true; Terminated?.Invoke(); }
+                    if (child == observedChild && args.Data == TcpWorker.NativeRunEnded) { nativeRunEnded = true; Volatile.Write(ref Alive, false); Terminated?.Invoke(); }
                     // Raised at most once per worker.
                     if (child == observedChild && !securityRejected && TcpWorker.IsSecurityRejection(args.Data)) { securityRejected = true; SecurityFailed?.Invoke(); }
                     if (args.Data != null && args.Data.StartsWith("TCP_WORKER_ERROR=", StringComparison.Ordinal)) Console.Error.WriteLine(args.Data);
@@ -160,6 +168,7 @@ namespace EllaVan {
                         cancel.ThrowIfCancellationRequested();
                         // The worker may have ended between reporting CONNECTED and this check.
                         if (HasEnded) throw new InvalidOperationException("TCP 서버 연결이 종료되었습니다.");
+                        Volatile.Write(ref Alive, true);
                     }
                 } catch {
                     // Any failure stops the worker first. A security rejection seen on stderr
@@ -180,6 +189,7 @@ namespace EllaVan {
         /// </summary>
         private async Task StopAsync() {
             if (child == null) return;
+            Volatile.Write(ref Alive, false);
             try { child.StandardInput.Close(); } catch (IOException) { }
             var wait = Task.Run(() => child.WaitForExit());
             if (await Task.WhenAny(wait, Task.Delay(10000)) != wait)

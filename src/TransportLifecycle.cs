@@ -344,7 +344,33 @@ namespace EllaVan
     // withholds IP, tunnel shape, protocol, carrier, and PC health details.
     internal sealed class InternetNoticePolicy
     {
-        private bool notified;
+        // Results of the physical-link Observe and PollAsync.
+        internal const int None = 0, Save = 1, Clear = 2;
+        /// <summary>
+        /// A live TCP worker that received data within this many ms proves the link is up.
+        /// </summary>
+        internal const long DataStaleMs = 5000;
+        private bool notified, linkNotified;
+        internal int Observe(long now)
+        {
+            // A missing link notifies once; the link coming back after a notice clears it.
+            bool missing = PhysicalNetworkPath.Capture() == string.Empty;
+            if (missing && !linkNotified) { linkNotified = true; return Save; }
+            if (!missing && linkNotified) { linkNotified = false; return Clear; }
+            return None;
+        }
+        internal async Task<int> PollAsync(Func<bool> missing, int intervalMs, CancellationToken cancel)
+        {
+            // Any poll that finds the link present ends the wait without a notice.
+            while (true)
+            {
+                if (!missing()) return None;
+                try { await Task.Delay(intervalMs, cancel); }
+                catch (OperationCanceledException) { break; }
+            }
+            if (linkNotified) return None;
+            linkNotified = true; return Save;
+        }
         internal bool Observe(bool? healthy, long now)
         {
             // Only a definite false notifies. Null (unknown) and true never do, and nothing resets
@@ -354,6 +380,18 @@ namespace EllaVan
                 notified = true; return true;
             }
             return false;
+        }
+    }
+
+    internal static class ConnectionRecoveryPolicy
+    {
+        /// <summary>
+        /// The 30000 ms connection cycle counted from its start. For example, 12000 ms elapsed
+        /// leaves 18000; the result goes negative once the cycle is spent.
+        /// </summary>
+        internal static long SingleCycleRemaining(long started, long now)
+        {
+            return 30000L - (now - started);
         }
     }
 
