@@ -72,6 +72,12 @@ namespace EllaVan
                     }
                     if (particle.Cancelled) { return; }
                 }
+                // Mono posts every await continuation through one control made by the first UI
+                // thread, the splash's, whose loop ends with the splash. A control of this thread
+                // takes its place. The field does not exist on .NET Framework.
+                System.Reflection.FieldInfo posting = typeof(WindowsFormsSynchronizationContext).GetField(
+                    "invoke_control", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                if (posting != null) { Control control = new Control(); control.CreateControl(); posting.SetValue(null, control); }
                 MainForm form = new MainForm();
                 // Place the window at the completed splash's exact bounds.
                 form.StartPosition = FormStartPosition.Manual;
