@@ -59,7 +59,9 @@ namespace EllaVan {
             // TcpEngine passes them. stage names the step reported in TCP_WORKER_ERROR.
             if (args.Length != 4) return 2; string stage = "parent"; var engine = new TcpNativeEngine(); using (var cancel = new CancellationTokenSource()) try {
                 using (var parent = Process.GetProcessById(int.Parse(args[2]))) {
-                    if (parent.StartTime.ToUniversalTime().Ticks != long.Parse(args[3])) return 2;
+                    // Mono derives a start time from the uptime clock on every read, so two reads
+                    // of the same process differ by milliseconds; a second apart is another process.
+                    if (Math.Abs(parent.StartTime.ToUniversalTime().Ticks - long.Parse(args[3])) >= TimeSpan.TicksPerSecond) return 2;
                     // Parent exit cancels everything, including the 10 s wait for the request.
                     var parentGone = Task.Run(() => { parent.WaitForExit(); cancel.Cancel(); });
                     // Strict decoding: invalid UTF-8 throws instead of being replaced.
