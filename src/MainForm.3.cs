@@ -120,6 +120,8 @@ namespace EllaVan
                 float fit = Math.Min(maximum, Math.Max(minimum, compactInfo.ClientSize.Height - 8f * compactScale) / Math.Max(1, bottom));
                 if (fit < 1f) foreach (Control control in compactInfo.Controls) control.Scale(new SizeF(1f, fit));
             }
+            // The first visit to the notices page loads the first page of the feed.
+            if (page == 2 && !noticesLoaded) LoadCompactNoticesAsync(true);
         }
 
         void PaintCompactGlobe(Graphics g)
@@ -245,7 +247,8 @@ namespace EllaVan
             compactTick.Stop();
             serverList.Items.Add(new ServerItem { id = "seoul-01", name = "서울 #01", endpoint = "203.0.113.10:24443" });
             serverList.Items.Add(new ServerItem { id = "seoul-02", name = "서울 #02", endpoint = "203.0.113.31:24443" });
-            selectedServerId = "seoul-02";
+            // A manual choice makes the idle picker name the server instead of "자동 선택".
+            selectedServerId = manualServerId = "seoul-02";
             UpdateCompactState();
             foreach (Control home in new Control[] { serverPicker, downloadValue, uploadValue, pingValue, memberCaption })
                 if (home.ForeColor != Gray) throw new Exception("Disconnected home text color regression");
@@ -278,9 +281,9 @@ namespace EllaVan
             if (selectedProtocol != 0 || compactTcp.Enabled) throw new Exception("Connected protocol guard regression");
             connected = false; UpdateCompactState();
             connectionHeader.Text = "준비중..."; connectButton.Text = "연결하기";
-            // After "준비중..." is assigned, the idle header is still expected to read "연결하기" in
+            // After "준비중..." is assigned, the header handler turns it into the idle "연결 대기" in
             // blue.
-            if (connectionHeader.Text != "연결하기" || connectionHeader.ForeColor != Blue || compactAction.Visible) throw new Exception("Idle cyan connect caption regression");
+            if (connectionHeader.Text != "연결 대기" || connectionHeader.ForeColor != Blue || compactAction.Visible) throw new Exception("Idle cyan connect caption regression");
             if (!compactTcp.Enabled || exitCaption.Visible) throw new Exception("Protocol reset or duplicate caption regression");
             memberCaption.Text = "이용 기간 30일"; ShowCompactServers();
             MainForm.ServerCardButton first = null; int cards = 0; bool selectedCard = false; bool title = false;
