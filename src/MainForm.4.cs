@@ -276,9 +276,10 @@ namespace EllaVan {
         }
         void StartLiveHealth(){
             healthTimer = new System.Windows.Forms.Timer{Interval=DnsHealthIntervalMs};
-            // BeginInvoke moves the engine event to the UI thread. Failure after the window handle
-            // is gone is ignored.
-            Action terminated=()=>{try{ BeginInvoke((Action)(()=>_=FinishEndedTcpAsync(()=>Task.Run(DisconnectVpn)))); }catch{}};
+            // BeginInvoke moves the engine event to the UI thread, where the health check decides
+            // whether an armed, connected tunnel ended; a worker stopped after a failed connect or
+            // a manual disconnect is not one. Failure after the window handle is gone is ignored.
+            Action terminated=()=>{try{ BeginInvoke((Action)(()=>_=CheckLiveHealthAsync())); }catch{}};
             tcpEngine.Terminated+=terminated;
             tcpEngine.SecurityFailed+=terminated;
             healthTimer.Tick += async(_,__)=>await CheckLiveHealthAsync();
