@@ -150,7 +150,9 @@ namespace EllaVan.Tests
 
         internal T Get<T>(string name)
         {
-            return Ui.Run(() => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form));
+            const BindingFlags member = BindingFlags.NonPublic | BindingFlags.Instance;
+            FieldInfo field = typeof(MainForm).GetField(name, member);
+            return Ui.Run(() => (T)(field != null ? field.GetValue(Form) : typeof(MainForm).GetProperty(name, member).GetValue(Form)));
         }
 
         internal void Set(string name, object value)
