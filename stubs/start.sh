@@ -11,7 +11,8 @@ run="$here/.run"
 names="api.vpnservice.example api.vpn-service.example api.service.example api.nodes.example api.allocation.example vpn-service.example"
 mkdir -p "$run"
 if [ ! -f "$run/server.pem" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=WELTALIO Test CA" \
+  # A name of its own: Mono's store keeps older test CAs, and one of the same name would shadow it.
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=WELTALIO Test CA $(openssl rand -hex 6)" \
     -keyout "$run/ca.key" -out "$run/ca.pem" 2>/dev/null
   san=$(printf 'DNS:%s,' $names)
   openssl req -newkey rsa:2048 -nodes -subj "/CN=api.vpnservice.example" \
