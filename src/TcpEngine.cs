@@ -63,7 +63,9 @@ namespace EllaVan {
                     // of the same process differ by milliseconds; a second apart is another process.
                     if (Math.Abs(parent.StartTime.ToUniversalTime().Ticks - long.Parse(args[3])) >= TimeSpan.TicksPerSecond) return 2;
                     // Parent exit cancels everything, including the 10 s wait for the request.
-                    var parentGone = Task.Run(() => { parent.WaitForExit(); cancel.Cancel(); });
+                    // Mono cannot wait on a process it did not start (WaitForExit returns at once),
+                    // so the parent is polled.
+                    var parentGone = Task.Run(() => { while (!parent.HasExited) Thread.Sleep(250); cancel.Cancel(); });
                     // Strict decoding: invalid UTF-8 throws instead of being replaced.
                     var reader = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false, true)); var input = reader.ReadLineAsync();
                     // No request within 10 s, the parent gone, or stdin closed before a line all
