@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace EllaVan.Tests
@@ -61,15 +62,15 @@ namespace EllaVan.Tests
         }
 
         [Fact]
-        public void The_tcp_worker_answers_the_engine_and_ends_cleanly_when_the_native_engine_is_missing()
+        public async Task The_tcp_worker_answers_the_engine_and_ends_cleanly_when_the_native_engine_is_missing()
         {
             Ui.TakeMessages();
             var engine = new TcpEngine();
             for (int attempt = 0; attempt < 2; attempt++)
             {
-                var error = Assert.Throws<AggregateException>(() => engine.ConnectAsync("client\n", "f1tcp-" + new string('0', 32), new string('A', 43), CancellationToken.None).Wait());
+                var error = await Assert.ThrowsAsync<InvalidOperationException>(() => engine.ConnectAsync("client\n", "f1tcp-" + new string('0', 32), new string('A', 43), CancellationToken.None));
                 // A worker that did not end cleanly would leave the engine blocked on the second try.
-                Assert.Equal("TCP 서버에 연결하지 못했습니다.", error.InnerException.Message);
+                Assert.Equal("TCP 서버에 연결하지 못했습니다.", error.Message);
             }
             Assert.True(engine.HasEnded);
         }

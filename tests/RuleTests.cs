@@ -95,16 +95,16 @@ namespace EllaVan.Tests
         }
 
         [Fact]
-        public void InternetNoticePolicy_notifies_once_for_a_missing_link()
+        public async Task InternetNoticePolicy_notifies_once_for_a_missing_link()
         {
             var policy = new InternetNoticePolicy();
             Assert.False(policy.Observe(null, 0));
             Assert.True(policy.Observe(false, 1));
             Assert.False(policy.Observe(false, 2));
             var polls = new InternetNoticePolicy();
-            Assert.Equal(InternetNoticePolicy.None, polls.PollAsync(() => false, 10, new CancellationTokenSource(200).Token).Result);
-            Assert.Equal(InternetNoticePolicy.Save, polls.PollAsync(() => true, 10, new CancellationTokenSource(100).Token).Result);
-            Assert.Equal(InternetNoticePolicy.None, polls.PollAsync(() => true, 10, new CancellationTokenSource(100).Token).Result);
+            Assert.Equal(InternetNoticePolicy.None, await polls.PollAsync(() => false, 10, new CancellationTokenSource(200).Token));
+            Assert.Equal(InternetNoticePolicy.Save, await polls.PollAsync(() => true, 10, new CancellationTokenSource(100).Token));
+            Assert.Equal(InternetNoticePolicy.None, await polls.PollAsync(() => true, 10, new CancellationTokenSource(100).Token));
         }
 
         [Fact]
@@ -129,44 +129,54 @@ namespace EllaVan.Tests
         }
 
         [Fact]
-        public void PcHandoverPendingBudget_waits_out_a_pending_reply_and_gives_up_before_its_deadline()
+        public async Task PcAllocationDeadline_falls_back_only_when_the_service_is_unavailable_or_late()
+        {
+            Func<bool> current = () => true;
+            Assert.Equal("random", await PcAllocationDeadline.SelectForTestAsync(token => { throw new PcAllocationDeadline.Unavailable(); }, () => "random", current, CancellationToken.None, 500));
+            Assert.Equal("random", await PcAllocationDeadline.SelectForTestAsync(async token => { await Task.Delay(Timeout.Infinite, token); return "late"; }, () => "random", current, CancellationToken.None, 50));
+            var gate = new PcAllocationDeadline.ResponseGate();
+            gate.Observe(500);
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => PcAllocationDeadline.SelectForTestAsync(async token => { await Task.Delay(Timeout.Infinite, token); return "late"; }, () => "random", current, CancellationToken.None, 50, gate.AllowsFallback));
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => PcAllocationDeadline.SelectForTestAsync(token => { throw new UnauthorizedAccessException(); }, () => "random", current, CancellationToken.None, 500));
+        }
+
+        [Fact]
+        public async Task PcHandoverPendingBudget_waits_out_a_pending_reply_and_gives_up_before_its_deadline()
         {
             long now = 1000;
             var waits = new List<int>();
             bool pending = false;
             var budget = new PcHandoverPendingBudget(() => now, (ms, token) => { waits.Add(ms); now += ms; return Task.CompletedTask; }, () => pending = true);
             int calls = 0;
-            string chosen = budget.SelectAsync((timeout, fallback) =>
+            string chosen = await budget.SelectAsync((timeout, fallback) =>
             {
                 if (++calls == 1) throw new PcAllocationTransport.PreviousConnectionPending(4000);
                 return Task.FromResult("kr-seoul-1");
-            }, 2000, () => "random", () => true, CancellationToken.None).Result;
+            }, 2000, () => "random", () => true, CancellationToken.None);
             Assert.Equal("kr-seoul-1", chosen);
             Assert.True(pending);
             Assert.Equal(1000L, budget.Stopped);
             Assert.Equal(new[] { 4000 }, waits);
             var stuck = new PcHandoverPendingBudget(() => now, (ms, token) => { now += ms; return Task.CompletedTask; });
             long started = now;
-            var error = Assert.Throws<AggregateException>(() => stuck.SelectAsync((timeout, fallback) => { throw new PcAllocationTransport.PreviousConnectionPending(); }, 2000, () => null, () => true, CancellationToken.None).Wait());
-            Assert.IsType<PcAllocationTransport.PreviousConnectionPending>(error.InnerException);
+            await Assert.ThrowsAsync<PcAllocationTransport.PreviousConnectionPending>(() => stuck.SelectAsync((timeout, fallback) => { throw new PcAllocationTransport.PreviousConnectionPending(); }, 2000, () => null, () => true, CancellationToken.None));
             Assert.InRange(now - started, 70000, 84000);
         }
 
         [Fact]
-        public void ConnectionAttemptBudget_cleans_up_after_its_deadline_and_lets_a_user_cancel_through()
+        public async Task ConnectionAttemptBudget_cleans_up_after_its_deadline_and_lets_a_user_cancel_through()
         {
             int cleanups = 0;
             Func<CancellationToken, Task<bool>> slow = async token => { await Task.Delay(Timeout.Infinite, token); return true; };
-            Assert.False(ConnectionAttemptBudget.RunAsync(slow, () => { cleanups++; return Task.CompletedTask; }, CancellationToken.None, 50).Result);
+            Assert.False(await ConnectionAttemptBudget.RunAsync(slow, () => { cleanups++; return Task.CompletedTask; }, CancellationToken.None, 50));
             Assert.Equal(1, cleanups);
             var user = new CancellationTokenSource(50);
-            var error = Assert.Throws<AggregateException>(() => ConnectionAttemptBudget.RunAsync(slow, () => { cleanups++; return Task.CompletedTask; }, user.Token, 5000).Wait());
-            Assert.IsAssignableFrom<OperationCanceledException>(error.InnerException);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ConnectionAttemptBudget.RunAsync(slow, () => { cleanups++; return Task.CompletedTask; }, user.Token, 5000));
             Assert.Equal(1, cleanups);
         }
 
         [Fact]
-        public void TransportFallback_moves_past_a_failed_node_but_stops_at_a_refusal()
+        public async Task TransportFallback_moves_past_a_failed_node_but_stops_at_a_refusal()
         {
             var tried = new List<string>();
             Func<string, int, CancellationToken, Task<bool>> connect = (node, protocol, token) =>
@@ -176,10 +186,10 @@ namespace EllaVan.Tests
                 if (node == "x") throw new UnauthorizedAccessException();
                 return Task.FromResult(true);
             };
-            Assert.Equal(0, TransportFallback.ConnectNodeFirstAsync(new[] { "a", "b" }, 0, connect, () => Task.CompletedTask, CancellationToken.None).Result);
+            Assert.Equal(0, await TransportFallback.ConnectNodeFirstAsync(new[] { "a", "b" }, 0, connect, () => Task.CompletedTask, CancellationToken.None));
             Assert.Equal(new[] { "a", "b" }, tried);
             tried.Clear();
-            Assert.Throws<AggregateException>(() => TransportFallback.ConnectNodeFirstAsync(new[] { "x", "b" }, 0, connect, () => Task.CompletedTask, CancellationToken.None).Wait());
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => TransportFallback.ConnectNodeFirstAsync(new[] { "x", "b" }, 0, connect, () => Task.CompletedTask, CancellationToken.None));
             Assert.Equal(new[] { "x" }, tried);
         }
 
@@ -218,16 +228,16 @@ namespace EllaVan.Tests
         }
 
         [Fact]
-        public void PhysicalNetworkPath_holds_after_a_loss_and_waits_for_link_and_service()
+        public async Task PhysicalNetworkPath_holds_after_a_loss_and_waits_for_link_and_service()
         {
             Assert.Equal(0, PhysicalNetworkPath.ReceiptHoldRemaining(null, 5000));
             Assert.Equal(6000, PhysicalNetworkPath.ReceiptHoldRemaining(1000, 5000));
             Assert.Equal(0, PhysicalNetworkPath.ReceiptHoldRemaining(1000, 60000));
             var links = new Queue<string>(new[] { "", "eth0", "eth0" });
             int checks = 0, pauses = 0;
-            PhysicalNetworkPath.WaitForRecoveryAsync(() => links.Dequeue(),
+            await PhysicalNetworkPath.WaitForRecoveryAsync(() => links.Dequeue(),
                 token => Task.FromResult(++checks == 1 ? StartupNetworkResult.ServiceUnavailable : StartupNetworkResult.Ready),
-                (ms, token) => { pauses++; return Task.CompletedTask; }, CancellationToken.None, null).Wait();
+                (ms, token) => { pauses++; return Task.CompletedTask; }, CancellationToken.None, null);
             Assert.Equal(2, checks);
             Assert.Equal(2, pauses);
         }
