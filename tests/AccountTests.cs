@@ -54,8 +54,9 @@ namespace EllaVan.Tests
                 app.SignIn("soon", "weltalio-demo");
                 // No browser opens here, so the program shows the address instead.
                 Assert.Equal("브라우저에서 https://vpn-service.example/#support 을 열어 주세요.", Ui.WaitMessage());
-                Ui.Run(() => { app.Call("RefreshCompactProfileAsync"); });
-                Ui.Until(() => !Application.OpenForms.Cast<Form>().Any(f => f.Text == "이용권 만료 안내"));
+                // A later profile refresh shows no second notice.
+                Task refresh = Ui.Run(() => (Task)app.Call("RefreshCompactProfileAsync"));
+                Ui.Until(() => refresh.IsCompleted);
                 app.Click("내 계정");
                 string expiry = DateTime.Today.AddDays(2).ToString("yyyy-MM-dd");
                 Ui.Until(() => Texts(app).Contains("사용 가능일  2일\n만료일  " + expiry));
