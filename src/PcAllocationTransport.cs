@@ -243,6 +243,7 @@ internal static class PcAllocationTransport
             { "deviceId", deviceId },
             { "registrationId", registrationId },
             { "requestId", requestId },
+            { "eligible", new List<string>(visible).ToArray() },
             { "attempted", new List<string>(attempted).ToArray() }
         };
         byte[] data = Encoding.UTF8.GetBytes(serializer.Serialize(body));

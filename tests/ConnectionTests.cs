@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -49,6 +50,9 @@ namespace EllaVan.Tests
                 Assert.Equal("다시 연결하기", app.Text("connectButton"));
                 Assert.True(Ui.Run(() => app.Get<Button>("compactPower").Enabled));
                 Assert.False(app.Get<bool>("tcpOwned"));
+                // The service chooses among the servers the program sends as eligible.
+                Assert.Equal("kr-seoul-2", PcAllocationTransport.RequestAsync(App.Tester, App.TesterPassword, (string)app.Call("DeviceId"), app.Get<long>("registrationId"),
+                    "eligible-only", new HashSet<string> { "kr-seoul-2" }, new HashSet<string>(), CancellationToken.None).Result);
                 app.Click("내 계정");
                 app.Click("로그아웃");
                 Ui.Until(() => app.OnLogin);

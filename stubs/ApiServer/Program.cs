@@ -149,11 +149,13 @@ app.MapPost("/server-allocate", async (HttpRequest request) =>
             return Json(new { code = "LOGIN_FAILED" }, 401);
         string requestId = Text(body, "requestId");
         var attempted = (body["attempted"] as JsonArray ?? new JsonArray()).Select(a => (string)a).ToHashSet();
+        // The servers the client sees; a request without the list leaves every node eligible.
+        var eligible = (body["eligible"] as JsonArray)?.Select(e => (string)e).ToHashSet();
         // The previous TCP session must end on its node before another is handed out.
         if (account.ActiveSession != null)
             return Json(new { requestId, candidates = Array.Empty<string>(), wait = true, reason = "PREVIOUS_CONNECTION_PENDING", retryAfterSeconds = 3 });
         if (!state.Nodes.Any(n => n.Online)) return Json(new { code = "ALLOCATION_UNAVAILABLE" }, 503);
-        var candidates = state.Nodes.Where(n => n.Online && n.Capacity > 0 && !attempted.Contains(n.Id))
+        var candidates = state.Nodes.Where(n => n.Online && n.Capacity > 0 && !attempted.Contains(n.Id) && (eligible == null || eligible.Contains(n.Id)))
             .Take(Math.Max(0, 5 - attempted.Count)).Select(n => n.Id).ToArray();
         return Json(new { requestId, candidates, wait = candidates.Length == 0 });
     }
