@@ -54,7 +54,7 @@ namespace EllaVan {
             foreach (var node in servers.Where(s => s == "seoul-01" || s == "seoul-02" || s == "seoul-03").Distinct().OrderBy(s => s == preferred ? 0 : 1)) {
                 cancel.ThrowIfCancellationRequested();
                 try { await connect(node, cancel); cancel.ThrowIfCancellationRequested(); return node; }
-                catch (Exception error) { await cleanup(); cancel.ThrowIfCancellationRequested(); if (error is OperationCanceledException || error is UnauthorizedAccessException || error is System.IO.InvalidDataException || error is TcpAdmissionRejectedException || error is TcpServerCapacityFullException) throw; }
+                catch (Exception error) { await cleanup(); cancel.ThrowIfCancellationRequested(); if (error is OperationCanceledException || error is System.Security.Authentication.AuthenticationException || error is UnauthorizedAccessException || error is System.IO.InvalidDataException || error is TcpAdmissionRejectedException || error is TcpServerCapacityFullException) throw; }
             }
             return null;
         }

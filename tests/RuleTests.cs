@@ -191,6 +191,10 @@ namespace EllaVan.Tests
             tried.Clear();
             await Assert.ThrowsAsync<UnauthorizedAccessException>(() => TransportFallback.ConnectNodeFirstAsync(new[] { "x", "b" }, 0, connect, () => Task.CompletedTask, CancellationToken.None));
             Assert.Equal(new[] { "x" }, tried);
+            tried.Clear();
+            await Assert.ThrowsAsync<System.Security.Authentication.AuthenticationException>(() => TransportFallback.ConnectTcpAsync(new[] { "seoul-01", "seoul-02" }, "seoul-01",
+                (node, token) => { tried.Add(node); throw new System.Security.Authentication.AuthenticationException(); }, () => Task.CompletedTask, CancellationToken.None));
+            Assert.Equal(new[] { "seoul-01" }, tried);
         }
 
         [Fact]
