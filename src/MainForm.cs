@@ -494,6 +494,8 @@ namespace EllaVan
             PrepareSkinPanel(vpnPage, "EllaVan.dashboard-reference.png");
             connectionState = SkinOverlayLabel(R(450, 395, 260, 78), "");
             connectionHeader = SkinOverlayLabel(R(474, 112, 470, 60), "");
+            vpnPage.Controls.Add(connectionState);
+            vpnPage.Controls.Add(connectionHeader);
             connectButton = new Button { Visible = false, Size = new Size(1, 1), Text = "연결하기" };
             vpnPage.Controls.Add(connectButton);
             // The server list stays hidden. It only holds ServerItem entries for PickServer to
