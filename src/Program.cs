@@ -83,11 +83,15 @@ namespace EllaVan
                 form.StartPosition = FormStartPosition.Manual;
                 form.Bounds = particle.WindowBounds;
                 // Fires on every Set by a later launch (-1: no timeout; false: repeats).
-                // BeginInvoke moves the call to the UI thread.
-                ThreadPool.RegisterWaitForSingleObject(showExisting, (state, timedOut) =>
+                // BeginInvoke moves the call to the UI thread, so the wait is registered once the
+                // window handle exists; a Set made during the splash stays signalled until then.
+                form.Load += delegate
                 {
-                    if (!form.IsDisposed) { form.BeginInvoke((Action)form.ShowExistingWindow); }
-                }, null, -1, false);
+                    ThreadPool.RegisterWaitForSingleObject(showExisting, (state, timedOut) =>
+                    {
+                        if (!form.IsDisposed) { form.BeginInvoke((Action)form.ShowExistingWindow); }
+                    }, null, -1, false);
+                };
                 // The splash closes only once the main window is visible, so there is no gap
                 // without a window. A cancel during the splash then exits the application.
                 form.Shown += delegate
