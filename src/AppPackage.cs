@@ -59,32 +59,41 @@ namespace EllaVan
             // Files are written into a unique staging folder and then moved, so the build folder
             // only ever appears complete.
             string stage = Path.Combine(root, "stage-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(stage);
-            File.Copy(source, Path.Combine(stage, "WELTALIO.exe"), false);
-            foreach (string file in Files)
-            {
-                using (Stream input = assembly.GetManifestResourceStream("EllaVan.TcpPackage." + file))
-                {
-                    if (input == null)
-                    { throw new InvalidDataException("TCP 설치 파일이 누락됐습니다."); }
-                    // CreateNew makes the copy fail instead of overwriting a file that already
-                    // exists.
-                    using (FileStream output = new FileStream(Path.Combine(stage, file),
-                        FileMode.CreateNew, FileAccess.Write, FileShare.None))
-                    { input.CopyTo(output); }
-                }
-            }
-            Verify(assembly, stage, digest);
             try
-            { Directory.Move(stage, build); }
-            catch (IOException)
             {
-                // The move fails if another process created the build folder first; that folder is
-                // accepted only if it verifies.
-                if (!Directory.Exists(build)) { throw; }
-                Verify(assembly, build, digest);
+                Directory.CreateDirectory(stage);
+                File.Copy(source, Path.Combine(stage, "WELTALIO.exe"), false);
+                foreach (string file in Files)
+                {
+                    using (Stream input = assembly.GetManifestResourceStream("EllaVan.TcpPackage." + file))
+                    {
+                        if (input == null)
+                        { throw new InvalidDataException("TCP 설치 파일이 누락됐습니다."); }
+                        // CreateNew makes the copy fail instead of overwriting a file that already
+                        // exists.
+                        using (FileStream output = new FileStream(Path.Combine(stage, file),
+                            FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                        { input.CopyTo(output); }
+                    }
+                }
+                Verify(assembly, stage, digest);
+                try
+                { Directory.Move(stage, build); }
+                catch (IOException)
+                {
+                    // The move fails if another process created the build folder first; that folder is
+                    // accepted only if it verifies.
+                    if (!Directory.Exists(build)) { throw; }
+                    Verify(assembly, build, digest);
+                }
+                return Path.Combine(build, "WELTALIO.exe");
             }
-            return Path.Combine(build, "WELTALIO.exe");
+            finally
+            {
+                // Left behind only when the move did not take it: a failed copy or check, or a
+                // build folder that another process made first.
+                if (Directory.Exists(stage)) { Directory.Delete(stage, true); }
+            }
         }
         internal static void VerifyInstalled(System.Reflection.Assembly assembly)
         { Verify(assembly, Path.GetDirectoryName(assembly.Location), FileHash(assembly.Location)); }
