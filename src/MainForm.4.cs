@@ -112,9 +112,11 @@ namespace EllaVan {
                     bool presence=ContainsFocus&&(DateTime.UtcNow-lastUserActivity).TotalSeconds<15;
                     var body=System.Text.Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new { account=loggedInId,
                         secret=loggedInSecret,deviceId=DeviceId(),registrationId=generation,presence }));
-                    using(var stream=await request.GetRequestStreamAsync()) await stream.WriteAsync(body,0,body.Length);
-                    try{ using(await request.GetResponseAsync()){} }
-                    catch(WebException ex){ using(var response=ex.Response as HttpWebResponse) if(response!=null&&response.StatusCode==HttpStatusCode.Forbidden&&generation==registrationId)sessionRevoked=true; }
+                    // Timeout does not apply to the async calls, so the 12 s deadline aborts the request.
+                    using(var deadline=new CancellationTokenSource(12000)) using(deadline.Token.Register(request.Abort)){
+                        using(var stream=await request.GetRequestStreamAsync()) await stream.WriteAsync(body,0,body.Length);
+                        try{ using(await request.GetResponseAsync()){} }
+                        catch(WebException ex){ using(var response=ex.Response as HttpWebResponse) if(response!=null&&response.StatusCode==HttpStatusCode.Forbidden&&generation==registrationId)sessionRevoked=true; } }
                 }
                 // Once revoked, the flag stays set. A tick that returns early below retries the
                 // logout steps on a later tick without sending another request.
