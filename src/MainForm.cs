@@ -359,7 +359,7 @@ namespace EllaVan
             using (Pen ring = new Pen(Cyan, 6)) e.Graphics.DrawEllipse(ring, 6, 6, orb.Width - 13, orb.Height - 13);
         }
 
-        private void ApplyApprovedSkin()
+        private void ApplySkin()
         {
             // The size limits are cleared before ClientSize is set because a limit left over from
             // another layout would clamp the new size. They are then pinned to the new Size, so
@@ -380,8 +380,8 @@ namespace EllaVan
             vpnPage.Paint -= PaintBackground;
             loginPage.Controls.Clear();
             vpnPage.Controls.Clear();
-            BuildApprovedLogin();
-            BuildApprovedDashboard();
+            BuildSkinnedLogin();
+            BuildSkinnedDashboard();
             ApplySharpTypography();
             ResumeLayout(true);
         }
@@ -433,7 +433,7 @@ namespace EllaVan
             return hit;
         }
 
-        private void BuildApprovedLogin()
+        private void BuildSkinnedLogin()
         {
             PrepareSkinPanel(loginPage, "EllaVan.login-reference.png");
             username = SkinTextBox(false, R(787, 361, 625, 53));
@@ -489,7 +489,7 @@ namespace EllaVan
             };
         }
 
-        private void BuildApprovedDashboard()
+        private void BuildSkinnedDashboard()
         {
             PrepareSkinPanel(vpnPage, "EllaVan.dashboard-reference.png");
             connectionState = SkinOverlayLabel(R(450, 395, 260, 78), "");
