@@ -78,8 +78,8 @@ namespace EllaVan {
 			}
 			using (SstpConnectMaterial material = SstpConnectClient.Parse(
 			    new JavaScriptSerializer().Serialize(new {
-				u = request.Identity, p = request.Secret, t = "sstp",
-				n = dynamicNode != null ? dynamicNode.Id : request.Node3Direct ? "seoul-03" :
+				identity = request.Identity, secret = request.Secret, transport = "sstp",
+				serverId = dynamicNode != null ? dynamicNode.Id : request.Node3Direct ? "seoul-03" :
 				    request.Direct ? "seoul-01" : "seoul-02" }),
 			    request.Direct, request.Node2Direct, request.Node3Direct,
 			    dynamicNode)) {
