@@ -82,17 +82,17 @@ namespace EllaVan
                                 }
                             }
                         }
-                        catch (WebException old)
+                        catch (WebException error)
                         {
                             // TLS trust and channel failures are reported as authentication
                             // errors, not as the service being unavailable.
-                            if (old.Status == WebExceptionStatus.TrustFailure ||
-                                old.Status == WebExceptionStatus.SecureChannelFailure)
+                            if (error.Status == WebExceptionStatus.TrustFailure ||
+                                error.Status == WebExceptionStatus.SecureChannelFailure)
                                 throw new AuthenticationException("Directory TLS validation failed");
                             // Error statuses arrive as a WebException carrying the response. The
                             // response is disposed, and its status is passed on through Failure.
-                            if (old.Response != null)
-                                using (var response = (HttpWebResponse)old.Response)
+                            if (error.Response != null)
+                                using (var response = (HttpWebResponse)error.Response)
                                     throw new Failure((int)response.StatusCode);
                             // After an abort caused by cancellation or the deadline, this throws
                             // OperationCanceledException instead of the generic IOException.

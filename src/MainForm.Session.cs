@@ -244,7 +244,7 @@ namespace EllaVan {
             var policy=new InternetNoticePolicy(); var clock=Stopwatch.StartNew();
             EventHandler check=(_,__)=>{ int result=policy.Observe(clock.ElapsedMilliseconds);
                 if(result==InternetNoticePolicy.Clear)compactErrorForm?.Dispose();
-                else if(result==InternetNoticePolicy.Save&&this.Visible)ShowCompactConnectionError(); };
+                else if(result==InternetNoticePolicy.Show&&this.Visible)ShowCompactConnectionError(); };
             bool closed=false; int queued=0; Action queue=null; queue=()=>{
                 if(closed)return; long nowTicks=DateTime.UtcNow.Ticks,last=Interlocked.Read(ref tcpEngine.LastReceiveUtcTicks);
                 // Ticks are 10,000 per ms. For example, a gap of 30,000,000 ticks gives 3000 ms.
@@ -261,7 +261,7 @@ namespace EllaVan {
             NetworkAddressChangedEventHandler address=(_,__)=>queue();
             NetworkAvailabilityChangedEventHandler availability=(_,__)=>queue();
             NetworkChange.NetworkAddressChanged+=address;NetworkChange.NetworkAvailabilityChanged+=availability;
-            Shown+=async(_,__)=>{ if(await policy.PollAsync(()=>PhysicalNetworkPath.Capture()==string.Empty,700,new CancellationTokenSource(3000).Token)==InternetNoticePolicy.Save)BeginInvoke((Action)ShowCompactConnectionError); };
+            Shown+=async(_,__)=>{ if(await policy.PollAsync(()=>PhysicalNetworkPath.Capture()==string.Empty,700,new CancellationTokenSource(3000).Token)==InternetNoticePolicy.Show)BeginInvoke((Action)ShowCompactConnectionError); };
             FormClosed+=(_,__)=>{closed=true;NetworkChange.NetworkAddressChanged-=address;NetworkChange.NetworkAvailabilityChanged-=availability;};
         }
         internal static async Task RunRecoveryRoundsAsync(Func<int,Task> connect,Func<Exception,bool> transient,CancellationToken token){

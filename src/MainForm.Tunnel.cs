@@ -137,10 +137,10 @@ namespace EllaVan
    Sharp(loginPage,162,302,395,38,"",12); Sharp(loginPage,70,663,570,57,"안전한 인터넷을 시작하세요",17,true);
    Sharp(loginPage,125,727,475,40,"",12); Sharp(loginPage,61,882,255,40,"한국 서버",12); Sharp(loginPage,378,882,245,40,"암호화 연결",12);
    Sharp(loginPage,978,150,290,70,"WELTALIO",27,true); Sharp(loginPage,903,216,505,42,"",12); Sharp(loginPage,848,309,400,44,"아이디",13,true); Sharp(loginPage,848,469,400,39,"비밀번호",13,true);
-   Sharp(loginPage,816,603,590,45,"아이디 · 비밀번호 저장",12); var ls=Sharp(loginPage,935,684,330,47,"로그인",17,true,"#0DD3E9","#031624"); ls.TextAlign=ContentAlignment.MiddleCenter;
+   Sharp(loginPage,816,603,590,45,"아이디 · 비밀번호 저장",12); var loginLabel=Sharp(loginPage,935,684,330,47,"로그인",17,true,"#0DD3E9","#031624"); loginLabel.TextAlign=ContentAlignment.MiddleCenter;
    var auth=new Button{Visible=false};
    // Clicks are ignored while the hidden auth button is disabled.
-   ls.Cursor=Cursors.Hand; ls.Click+=async(_,__)=>{if(auth.Enabled)await LoginAsync(auth);};
+   loginLabel.Cursor=Cursors.Hand; loginLabel.Click+=async(_,__)=>{if(auth.Enabled)await LoginAsync(auth);};
    Sharp(loginPage,945,782,300,39,"회원가입",14,true,"#061522","#16DAF7",OpenWebSignup).TextAlign=ContentAlignment.MiddleCenter;
    Sharp(loginPage,940,869,445,42,"계정이 없으신가요?  회원가입",12,false,"#061522","#9FC2E0",OpenWebSignup);
    Sharp(vpnPage,55,174,215,46,"WELTALIO",20,true);
@@ -340,7 +340,7 @@ namespace EllaVan
     // The body is capped at 8192 bytes twice: once by ContentLength, and again while reading, for
     // when the length is unknown (-1). Reading stops after 5 s. Redirects are refused, and invalid
     // UTF-8 throws. Any failure yields null, so no prompt is shown.
-    try{var r=(HttpWebRequest)WebRequest.Create("https://vpn-service.example/downloads/app-update.json");r.Method="GET";r.AllowAutoRedirect=false;r.Timeout=4000;r.ReadWriteTimeout=4000;r.CachePolicy=new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);using(var q=(HttpWebResponse)r.GetResponse()){if(q.StatusCode!=HttpStatusCode.OK||q.ContentLength>8192)return null;using(var s=q.GetResponseStream()) using(var m=new MemoryStream()){byte[] b=new byte[1024];int n;var timer=Stopwatch.StartNew();while((n=s.Read(b,0,b.Length))>0){if(timer.ElapsedMilliseconds>5000||m.Length+n>8192)return null;m.Write(b,0,n);}return UpdateNoticePolicy.NewVersion(new UTF8Encoding(false,true).GetString(m.ToArray()),installed);}}}catch{return null;}
+    try{var request=(HttpWebRequest)WebRequest.Create("https://vpn-service.example/downloads/app-update.json");request.Method="GET";request.AllowAutoRedirect=false;request.Timeout=4000;request.ReadWriteTimeout=4000;request.CachePolicy=new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);using(var response=(HttpWebResponse)request.GetResponse()){if(response.StatusCode!=HttpStatusCode.OK||response.ContentLength>8192)return null;using(var stream=response.GetResponseStream()) using(var memory=new MemoryStream()){byte[] buffer=new byte[1024];int read;var timer=Stopwatch.StartNew();while((read=stream.Read(buffer,0,buffer.Length))>0){if(timer.ElapsedMilliseconds>5000||memory.Length+read>8192)return null;memory.Write(buffer,0,read);}return UpdateNoticePolicy.NewVersion(new UTF8Encoding(false,true).GetString(memory.ToArray()),installed);}}}catch{return null;}
    });
    if(latest==null || IsDisposed || Disposing)return;
    if(MessageBox.Show(this,"새 버전 "+latest+"이 있습니다.\n공식 다운로드 페이지를 열까요?\n설치는 VPN 사용을 마친 후 진행해 주세요.","WELTALIO 앱 업데이트",MessageBoxButtons.YesNo,MessageBoxIcon.Information)!=DialogResult.Yes)return;
@@ -358,13 +358,13 @@ namespace EllaVan
     centralTicket=null;
     cancel.ThrowIfCancellationRequested();
     // Only visible nodes with an OV endpoint can be chosen.
-    var hidden=new HashSet<string>(directoryRefresh.Visible(directoryClock.ElapsedMilliseconds).Where(n=>n.OvEndpoint!=null).Select(n=>n.Id));
+    var visible=new HashSet<string>(directoryRefresh.Visible(directoryClock.ElapsedMilliseconds).Where(n=>n.OvEndpoint!=null).Select(n=>n.Id));
     if(manualServerId!=null && !capacityAlternativeAllowed)
-      return hidden.Contains(manualServerId) && !tried.Contains(manualServerId)?manualServerId:null;
+      return visible.Contains(manualServerId) && !tried.Contains(manualServerId)?manualServerId:null;
     long generation=registrationId;
     var state=await PcAllocationTransport.PrepareTicketAsync(
       new PcAllocationAttempt(),
-      loggedInId,loggedInSecret,DeviceId(),generation,hidden,tried,
+      loggedInId,loggedInSecret,DeviceId(),generation,visible,tried,
       ()=>registrationId==generation && !sessionRevoked && !logoutOperationBusy && !closingVpn && (handover==null || !subscriptionExpired),
       cancel,
       // The first initial-selection allocation wait is also bounded by the

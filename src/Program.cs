@@ -53,24 +53,24 @@ namespace EllaVan
             bool portable = Environment.GetEnvironmentVariable(
                 "WELTALIO_PORTABLE_TEST") == "1";
             if (!EnterSingleInstance(portable)) { return; }
-            using (StartupSplash particle = new StartupSplash())
+            using (StartupSplash splash = new StartupSplash())
             {
                 // Closing the splash is honoured between each startup step.
-                if (particle.Cancelled) { return; }
+                if (splash.Cancelled) { return; }
                 // Installation verification completes before the
                 // watchdog check is announced.
                 if (!portable && !EnsureAppInstalled()) { return; }
-                if (particle.Cancelled) { return; }
+                if (splash.Cancelled) { return; }
                 if (!portable)
                 {
-                    particle.ShowWatchdogCheck();
+                    splash.ShowWatchdogCheck();
                     try { TunnelWatchdog.Start(); }
                     catch (Exception ex)
                     {
                         MessageBox.Show(ex.Message, "WELTALIO 종료 감시 오류");
                         return;
                     }
-                    if (particle.Cancelled) { return; }
+                    if (splash.Cancelled) { return; }
                 }
                 // Mono posts every await continuation through one control made by the first UI
                 // thread, the splash's, whose loop ends with the splash. A control of this thread
@@ -81,7 +81,7 @@ namespace EllaVan
                 MainForm form = new MainForm();
                 // Place the window at the completed splash's exact bounds.
                 form.StartPosition = FormStartPosition.Manual;
-                form.Bounds = particle.WindowBounds;
+                form.Bounds = splash.WindowBounds;
                 // Fires on every Set by a later launch (-1: no timeout; false: repeats).
                 // BeginInvoke moves the call to the UI thread, so the wait is registered once the
                 // window handle exists; a Set made during the splash stays signalled until then.
@@ -96,8 +96,8 @@ namespace EllaVan
                 // without a window. A cancel during the splash then exits the application.
                 form.Shown += delegate
                 {
-                    bool cancelled = particle.Cancelled;
-                    particle.Dispose();
+                    bool cancelled = splash.Cancelled;
+                    splash.Dispose();
                     if (cancelled) { form.ExitApplication(); }
                 };
                 Application.Run(form);

@@ -213,8 +213,8 @@ namespace EllaVan {
 			    // to the working area minus the frame and a 20 px margin.
 			    using (Graphics dpiProbe = form.CreateGraphics()) scale = dpiProbe.DpiX / 96f;
 			    form.Scale(new SizeF(scale, scale));
-			    const int windowFrame = 20;
-			    int workingHeight = Screen.FromControl(form).WorkingArea.Height - (form.Height - form.ClientSize.Height) - windowFrame;
+			    const int screenMargin = 20;
+			    int workingHeight = Screen.FromControl(form).WorkingArea.Height - (form.Height - form.ClientSize.Height) - screenMargin;
 			    form.ClientSize = new Size((int)(380 * scale), Math.Min((int)(650 * scale), workingHeight));
 			    form.Paint += delegate(object sender, PaintEventArgs e) {
 				Graphics g = e.Graphics;

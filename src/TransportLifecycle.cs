@@ -345,7 +345,7 @@ namespace EllaVan
     internal sealed class InternetNoticePolicy
     {
         // Results of the physical-link Observe and PollAsync.
-        internal const int None = 0, Save = 1, Clear = 2;
+        internal const int None = 0, Show = 1, Clear = 2;
         /// <summary>
         /// A live TCP worker that received data within this many ms proves the link is up.
         /// </summary>
@@ -355,7 +355,7 @@ namespace EllaVan
         {
             // A missing link notifies once; the link coming back after a notice clears it.
             bool missing = PhysicalNetworkPath.Capture() == string.Empty;
-            if (missing && !linkNotified) { linkNotified = true; return Save; }
+            if (missing && !linkNotified) { linkNotified = true; return Show; }
             if (!missing && linkNotified) { linkNotified = false; return Clear; }
             return None;
         }
@@ -369,7 +369,7 @@ namespace EllaVan
                 catch (OperationCanceledException) { break; }
             }
             if (linkNotified) return None;
-            linkNotified = true; return Save;
+            linkNotified = true; return Show;
         }
         internal bool Observe(bool? healthy, long now)
         {

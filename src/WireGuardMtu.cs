@@ -22,30 +22,30 @@ namespace EllaVan {
         internal static string Apply(string configuration) {
             if (string.IsNullOrWhiteSpace(configuration)) throw new ArgumentException("Missing VPN configuration");
             StringBuilder output = new StringBuilder();
-            bool in_interface = false;
-            int interface_sections = 0;
+            bool inInterface = false;
+            int interfaceSections = 0;
             // CRLF is folded to LF first, so Trim alone handles line ends.
-            foreach (string raw_line in configuration.Replace("\r\n", "\n").Split('\n')) {
-                string trimmed = raw_line.Trim();
+            foreach (string rawLine in configuration.Replace("\r\n", "\n").Split('\n')) {
+                string trimmed = rawLine.Trim();
                 if (trimmed.StartsWith("[")) {
                     // Any section header ends the interface section, including peer headers.
-                    in_interface = string.Equals(trimmed, "[Interface]", StringComparison.OrdinalIgnoreCase);
-                    if (in_interface) {
-                        interface_sections++;
-                        if (interface_sections != 1) throw new ArgumentException("Duplicate interface section");
-                        output.AppendLine(raw_line);
+                    inInterface = string.Equals(trimmed, "[Interface]", StringComparison.OrdinalIgnoreCase);
+                    if (inInterface) {
+                        interfaceSections++;
+                        if (interfaceSections != 1) throw new ArgumentException("Duplicate interface section");
+                        output.AppendLine(rawLine);
                         output.AppendLine("MTU = 1280");
                         continue;
                     }
                 }
                 // 기존 MTU 줄을 제거하여 값이 중복되지 않도록 함
-                if (!in_interface || !Regex.IsMatch(raw_line, @"^\s*MTU\s*=", RegexOptions.IgnoreCase)) {
-                    output.AppendLine(raw_line);
+                if (!inInterface || !Regex.IsMatch(rawLine, @"^\s*MTU\s*=", RegexOptions.IgnoreCase)) {
+                    output.AppendLine(rawLine);
                 }
             }
             // A configuration with no [Interface] header is rejected rather than returned without
             // an MTU.
-            if (interface_sections != 1) throw new ArgumentException("Missing interface section");
+            if (interfaceSections != 1) throw new ArgumentException("Missing interface section");
             return output.ToString();
         }
     }
@@ -66,8 +66,8 @@ namespace EllaVan {
                 // These cheap file checks run first, so no process is started when the files are
                 // absent, empty or unversioned.
                 if (!File.Exists(tool) || !File.Exists(cli) || new FileInfo(tool).Length == 0 || string.IsNullOrEmpty(FileVersionInfo.GetVersionInfo(tool).FileVersion)) return false;
-                ProcessStartInfo tunnel_probe = new ProcessStartInfo(tool, "/help") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-                using (Process p = Process.Start(tunnel_probe)) {
+                ProcessStartInfo tunnelProbe = new ProcessStartInfo(tool, "/help") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+                using (Process p = Process.Start(tunnelProbe)) {
                     // Both pipes are read asynchronously before waiting, so a full output buffer
                     // cannot block the child and turn into a false timeout.
                     Task<string> o = p.StandardOutput.ReadToEndAsync(), e = p.StandardError.ReadToEndAsync();
@@ -78,8 +78,8 @@ namespace EllaVan {
                     // other result counts as a broken engine.
                     if (p.ExitCode != 1 || (o.GetAwaiter().GetResult() + e.GetAwaiter().GetResult()).IndexOf("/installtunnelservice", StringComparison.Ordinal) < 0) return false;
                 }
-                ProcessStartInfo cli_probe = new ProcessStartInfo(cli, "--version") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-                using (Process p = Process.Start(cli_probe)) {
+                ProcessStartInfo cliProbe = new ProcessStartInfo(cli, "--version") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+                using (Process p = Process.Start(cliProbe)) {
                     // Standard error is drained even though it is unused, so the process cannot
                     // stall writing to it.
                     Task<string> o = p.StandardOutput.ReadToEndAsync(); p.StandardError.ReadToEndAsync();

@@ -103,7 +103,7 @@ namespace EllaVan.Tests
             Assert.False(policy.Observe(false, 2));
             var polls = new InternetNoticePolicy();
             Assert.Equal(InternetNoticePolicy.None, await polls.PollAsync(() => false, 10, new CancellationTokenSource(200).Token));
-            Assert.Equal(InternetNoticePolicy.Save, await polls.PollAsync(() => true, 10, new CancellationTokenSource(100).Token));
+            Assert.Equal(InternetNoticePolicy.Show, await polls.PollAsync(() => true, 10, new CancellationTokenSource(100).Token));
             Assert.Equal(InternetNoticePolicy.None, await polls.PollAsync(() => true, 10, new CancellationTokenSource(100).Token));
         }
 
