@@ -268,11 +268,9 @@ namespace EllaVan
                                 // retried in this round.
                                 tried.Add(node);
                                 attemptedNode = node;
-                                string[] attemptNodes = new[] { node };
-                                int attemptProtocol = selectedProtocol;
                                 return await TransportFallback.ConnectNodeFirstAsync(
-                                    attemptNodes,
-                                    attemptProtocol,
+                                    new[] { node },
+                                    selectedProtocol,
                                     (candidate, protocol, attemptCancel) => ConnectProtocolOnNodeAsync(candidate, protocol, attemptCancel),
                                     () => Task.Run(DisconnectVpn),
                                     attempt) >= 0;
@@ -286,8 +284,6 @@ namespace EllaVan
                         capacityFact = capacity;
                         capacityBlocked = true;
                     }
-                    catch (OperationCanceledException) { throw; }
-                    catch { throw; }
                     // A full server does not count toward the two opportunities. The tunnel is
                     // dropped and another server allowed. A capacity error from allocation itself
                     // is rethrown with its original stack.

@@ -179,19 +179,15 @@ namespace EllaVan
     // sstpOwned is set before ConnectAsync for the same reason as tcpOwned. The material is
     // disposed by using whether or not the connect succeeds.
     sstpOwned=true;
-    try
-    {
-     connectionHeader.Text=ConnectionServerName(node)+" SSTP 연결중";
-     await Task.Run(()=>sstpEngine.ConnectAsync(material,cancel)); cancel.ThrowIfCancellationRequested();
-     var nic=OwnSstpInterface(); var address=nic?.GetIPProperties().UnicastAddresses.FirstOrDefault(a=>a.Address.AddressFamily==System.Net.Sockets.AddressFamily.InterNetwork)?.Address;
-     if(address==null)throw new InvalidOperationException("SSTP 터널 주소 확인 실패");
-     vpnConfig="Address = "+address+"/32\n"; selectedServerId=node; loadingServers=true;
-     // loadingServers is held only while the list moves to the connected node. finally clears it
-     // even if setting the index throws.
-     try{for(int i=0;i<serverList.Items.Count;i++)if(((ServerItem)serverList.Items[i]).id==node)serverList.SelectedIndex=i;}finally{loadingServers=false;}
-     ArmLiveHealth(); return true;
-    }
-    catch{throw;}
+    connectionHeader.Text=ConnectionServerName(node)+" SSTP 연결중";
+    await Task.Run(()=>sstpEngine.ConnectAsync(material,cancel)); cancel.ThrowIfCancellationRequested();
+    var nic=OwnSstpInterface(); var address=nic?.GetIPProperties().UnicastAddresses.FirstOrDefault(a=>a.Address.AddressFamily==System.Net.Sockets.AddressFamily.InterNetwork)?.Address;
+    if(address==null)throw new InvalidOperationException("SSTP 터널 주소 확인 실패");
+    vpnConfig="Address = "+address+"/32\n"; selectedServerId=node; loadingServers=true;
+    // loadingServers is held only while the list moves to the connected node. finally clears it
+    // even if setting the index throws.
+    try{for(int i=0;i<serverList.Items.Count;i++)if(((ServerItem)serverList.Items[i]).id==node)serverList.SelectedIndex=i;}finally{loadingServers=false;}
+    ArmLiveHealth(); return true;
    }
   }
   void StopOwnedSstp()

@@ -115,7 +115,7 @@ namespace EllaVan
                 {
                     p.AddArc(rect.Left, rect.Top, r * 2, r * 2, 180, 90); p.AddArc(rect.Right - r * 2, rect.Top, r * 2, r * 2, 270, 90); p.AddArc(rect.Right - r * 2, rect.Bottom - r * 2, r * 2, r * 2, 0, 90); p.AddArc(rect.Left, rect.Bottom - r * 2, r * 2, r * 2, 90, 90); p.CloseFigure();
                     using (SolidBrush brush = new SolidBrush(BackColor)) e.Graphics.FillPath(brush, p);
-                    if (FlatAppearance.BorderSize > 0) using (Pen pen = new Pen(FlatAppearance.BorderColor, (float)FlatAppearance.BorderSize)) e.Graphics.DrawPath(pen, p);
+                    if (FlatAppearance.BorderSize > 0) using (Pen pen = new Pen(FlatAppearance.BorderColor, FlatAppearance.BorderSize)) e.Graphics.DrawPath(pen, p);
                     TextFormatFlags flags = TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | (TextAlign == ContentAlignment.MiddleLeft ? TextFormatFlags.Left : TextFormatFlags.HorizontalCenter);
                     // The text width is at least 1, so narrow buttons still get a valid rectangle.
                     TextRenderer.DrawText(e.Graphics, Text, Font, new Rectangle(Padding.Left + 4, 0, Math.Max(1, Width - Padding.Horizontal - 8), Height), Enabled ? ForeColor : Gray, flags);

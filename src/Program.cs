@@ -571,7 +571,6 @@ namespace EllaVan
                                         object stateValue;
                                         string state;
                                         object retryValue;
-                                        int retry;
                                         object tokenValue;
                                         string token;
                                         // A 202 body must have exactly three keys. The state must
@@ -590,7 +589,7 @@ namespace EllaVan
                                                 "retryAfterSeconds",
                                                 out retryValue)
                                             || !(retryValue is int)
-                                            || (retry = (int)retryValue) != 1
+                                            || (int)retryValue != 1
                                             || !readyData.TryGetValue(
                                                 "pollToken", out tokenValue)
                                             || (token = tokenValue as string)

@@ -74,8 +74,7 @@ namespace EllaVan
             // cuts the wait short and only runs after the hang-up below.
             await serial.WaitAsync(cancel).ConfigureAwait(false);
             CancellationTokenSource attempt=CancellationTokenSource.CreateLinkedTokenSource(cancel);
-            Object publisher=cancellationLock;
-            lock(publisher) { activeAttempt=attempt; }
+            lock(cancellationLock) { activeAttempt=attempt; }
             cancel=attempt.Token;
             try
             {
@@ -152,10 +151,9 @@ namespace EllaVan
             }
             }
             finally {
-                Object owner=cancellationLock;
                 // The attempt is cleared before the gate opens, so DisconnectAsync never cancels a
                 // source that has been disposed.
-                lock(owner) { activeAttempt=null; attempt.Dispose(); }
+                lock(cancellationLock) { activeAttempt=null; attempt.Dispose(); }
                 serial.Release();
             }
         }
@@ -179,8 +177,7 @@ namespace EllaVan
 
         internal async Task DisconnectAsync()
         {
-            Object owner=cancellationLock;
-            lock(owner) { if(activeAttempt!=null) activeAttempt.Cancel(); }
+            lock(cancellationLock) { if(activeAttempt!=null) activeAttempt.Cancel(); }
             await serial.WaitAsync().ConfigureAwait(false);
             try { await HangUpOwnedAsync().ConfigureAwait(false); }
             finally { serial.Release(); }

@@ -30,8 +30,7 @@ namespace EllaVan {
                 try {
                     timeout.CancelAfter(10000);
                     using (var requestStream = await request.GetRequestStreamAsync()) await requestStream.WriteAsync(payload, 0, payload.Length, timeout.Token);
-                    var response = await request.GetResponseAsync();
-                    using (var http = (HttpWebResponse)response)
+                    using (var http = (HttpWebResponse)await request.GetResponseAsync())
                     {
                         if (http.StatusCode != HttpStatusCode.OK) throw new InvalidOperationException("TCP 설정 응답을 확인하지 못했습니다.");
                         using (var stream = http.GetResponseStream()) using (var memory = new MemoryStream()) {
@@ -60,7 +59,7 @@ namespace EllaVan {
                         if (http != null && http.StatusCode == HttpStatusCode.Conflict && HasErrorCode(http, "SERVER_CAPACITY_FULL")) throw new TcpServerCapacityFullException();
                         if (http != null && http.StatusCode == (HttpStatusCode)429) throw new TcpAdmissionRejectedException("TCP 요청이 많습니다. 잠시 후 다시 연결해주세요.");
                         if (http != null && http.StatusCode == HttpStatusCode.ServiceUnavailable && HasErrorCode(http, "ACTION_GUARD_UNAVAILABLE", "AUTH_BUSY", "CAPACITY_STATE_UNAVAILABLE")) throw new TcpAdmissionRejectedException("요청 확인이 지연되고 있습니다. 잠시 후 다시 연결해주세요.");
-                    } finally { if (http != null) ((IDisposable)http).Dispose(); }
+                    } finally { if (http != null) http.Dispose(); }
                     throw new InvalidOperationException("TCP 연결 설정을 가져오지 못했습니다.");
                 } finally { Array.Clear(payload, 0, payload.Length); }
             }

@@ -61,7 +61,7 @@ namespace EllaVan
                     // cleanup runs. Callback errors are swallowed so they cannot turn a timeout
                     // into a failure.
                     await cleanup(); user.ThrowIfCancellationRequested();
-                    try { Action expired = onDeadlineExpired; if (expired != null) expired(); } catch { }
+                    try { onDeadlineExpired?.Invoke(); } catch { }
                     return false;
                 }
             }
@@ -291,15 +291,13 @@ namespace EllaVan
                 // HttpWebRequest.Timeout does not apply to the async calls used here. This 10 s
                 // deadline plus the Abort registration below bounds the whole exchange.
                 deadline.CancelAfter(10000);
-                CancellationToken effectiveCancel = deadline.Token;
-            using (CancellationTokenRegistration abort = effectiveCancel.Register(request.Abort))
+            using (CancellationTokenRegistration abort = deadline.Token.Register(request.Abort))
             {
                 try
                 {
                     using (Stream output = await request.GetRequestStreamAsync().ConfigureAwait(false))
                         await output.WriteAsync(body, 0, body.Length, deadline.Token).ConfigureAwait(false);
-                    using (System.Net.WebResponse webResponse = await request.GetResponseAsync().ConfigureAwait(false))
-                    using (HttpWebResponse response = (HttpWebResponse)webResponse)
+                    using (HttpWebResponse response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
                     {
                         if (response.StatusCode != HttpStatusCode.OK
                             || !string.Equals(response.ContentType.Split(';')[0].Trim(), "application/json", StringComparison.OrdinalIgnoreCase)
@@ -319,7 +317,7 @@ namespace EllaVan
                                     if (bytes.Length + count > 8192) throw new InvalidDataException("IKE response too large");
                                     bytes.Write(block, 0, count);
                                 }
-                                effectiveCancel.ThrowIfCancellationRequested();
+                                deadline.Token.ThrowIfCancellationRequested();
                                 return Parse(Encoding.UTF8.GetString(bytes.GetBuffer(), 0, (int)bytes.Length));
                             }
                             finally { Array.Clear(block, 0, block.Length); Array.Clear(bytes.GetBuffer(), 0, (int)bytes.Length); }
