@@ -256,7 +256,7 @@ namespace EllaVan
                             // with at least 1 ms. For example, 3000 + 500 gives 3500 ms.
                             candidateAttempt.CancelAfter((int)Math.Max(1, effectiveRemaining() + (handoverBudget == null ? 0 : handoverBudget.RemainingMilliseconds)));
                             node = await AllocateServerAsync(tried, candidateAttempt.Token, handoverBudget,
-                                handoverBudget == null ? 2000 : (int)Math.Max(1, Math.Min(2000, effectiveRemaining())));
+                                handoverBudget == null ? PcAllocationDeadline.WaitMilliseconds : (int)Math.Max(1, Math.Min(PcAllocationDeadline.WaitMilliseconds, effectiveRemaining())));
                             EndConnectionWait(roundToken);
                         }
                         if (handoverBudget != null && effectiveRemaining() <= 0) break;

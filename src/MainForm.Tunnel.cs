@@ -347,7 +347,7 @@ namespace EllaVan
   async Task<string> AllocateServerAsync(HashSet<string> tried,
                                          CancellationToken cancel,
                                          PcHandoverPendingBudget handover=null,
-                                         int firstPollLimit=2000)
+                                         int firstPollLimit=PcAllocationDeadline.WaitMilliseconds)
   {
     // The ticket is cleared first so a failed or cancelled allocation leaves no ticket from an
     // earlier attempt.

@@ -124,7 +124,7 @@ internal static class PcAllocationTransport
         PcAllocationAttempt attempt, string username, string password, string deviceId,
         long registrationId, ISet<string> visible, ISet<string> tried,
         Func<bool> current, CancellationToken cancel,
-        int waitMilliseconds = 2000, Action<string> diagnostic = null,
+        int waitMilliseconds = PcAllocationDeadline.WaitMilliseconds, Action<string> diagnostic = null,
         PcHandoverPendingBudget handover = null)
     {
         // The same snapshots go to both the request and the validation, so the server is judged
@@ -144,7 +144,7 @@ internal static class PcAllocationTransport
         string username, string password, string deviceId, long registrationId,
         string requestId, ISet<string> visible, ISet<string> attempted,
         Func<string> fallback, Func<bool> current, CancellationToken cancel,
-        int waitMilliseconds = 2000, Action<string> diagnostic = null,
+        int waitMilliseconds = PcAllocationDeadline.WaitMilliseconds, Action<string> diagnostic = null,
         PcHandoverPendingBudget handover = null)
     {
         Func<int, Func<string>, Task<string>> select = delegate(int timeout, Func<string> onUnavailable)
@@ -182,7 +182,7 @@ internal static class PcAllocationTransport
             if (budget <= 0)
             { throw new PreviousConnectionPending(); }
             int timeout = attempt == 0 ? initialWaitMilliseconds
-                : (int)Math.Min(2000L, budget);
+                : (int)Math.Min(PcAllocationDeadline.WaitMilliseconds, budget);
             try
             { return await select(timeout, onUnavailable); }
             catch (PreviousConnectionPending)
@@ -201,10 +201,10 @@ internal static class PcAllocationTransport
         string username, string password, string deviceId, long registrationId,
         string requestId, ISet<string> visible, ISet<string> attempted,
         Func<string> fallback, Func<bool> current, CancellationToken cancel,
-        int waitMilliseconds = 2000, Action<string> diagnostic = null,
+        int waitMilliseconds = PcAllocationDeadline.WaitMilliseconds, Action<string> diagnostic = null,
         bool handover = false)
     {
-        if (waitMilliseconds < 1 || waitMilliseconds > 2000)
+        if (waitMilliseconds < 1 || waitMilliseconds > PcAllocationDeadline.WaitMilliseconds)
         { throw new ArgumentOutOfRangeException("waitMilliseconds"); }
         // A fresh gate per call, so one response's status only governs this call's fallback.
         PcAllocationDeadline.ResponseGate gate =

@@ -116,7 +116,7 @@ internal sealed class PcHandoverPendingBudget
                 { throw new PcAllocationTransport.PreviousConnectionPending(); }
                 try
                 {
-                    string value = await select((int)Math.Min(2000L, remaining), noFallback);
+                    string value = await select((int)Math.Min(PcAllocationDeadline.WaitMilliseconds, remaining), noFallback);
                     cancel.ThrowIfCancellationRequested();
                     if (!current()) { throw new OperationCanceledException(); }
                     if (clock() < deadline)

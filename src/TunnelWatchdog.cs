@@ -103,7 +103,7 @@ namespace EllaVan {
         /// </summary>
         private static bool TcpResourcesReleased() {
             Mutex owner;
-            if (Mutex.TryOpenExisting("Global\\WELTALIO.TcpWorkerOwner", out owner)) { owner.Dispose(); return false; }
+            if (Mutex.TryOpenExisting(TcpWorker.OwnershipMutex, out owner)) { owner.Dispose(); return false; }
             foreach (var item in NetworkInterface.GetAllNetworkInterfaces()) {
                 const string prefix = "WELTALIO TCP Test ";
                 int pid;
