@@ -47,7 +47,8 @@ namespace EllaVan.Tests
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            ready.Wait();
+            // The thread ends without a word if the X display refuses it.
+            if (!ready.Wait(TimeSpan.FromSeconds(60))) throw new InvalidOperationException("The UI thread did not start on DISPLAY " + Environment.GetEnvironmentVariable("DISPLAY"));
             invoker = made;
             // Child processes of this mono run WELTALIO.exe, so the TCP worker re-entry is the
             // program's own.
